@@ -6,7 +6,6 @@ using NLog;
 using LORRIRIA.MukellefKontrol.Core.DTOs;
 using LORRIRIA.MukellefKontrol.Core.Entities;
 using LORRIRIA.MukellefKontrol.Core.Enums;
-using LORRIRIA.MukellefKontrol.Core.Helpers;
 using LORRIRIA.MukellefKontrol.Core.Interfaces;
 using LORRIRIA.MukellefKontrol.Infrastructure.ELogo;
 
@@ -72,8 +71,8 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
 
             var log = new SyncLog
             {
-                OperationType = SyncOperationType.Download,
-                Status = SyncStatus.Running,
+                OperationType = SyncOperationType.DownloadGbList,
+                Status = SyncStatus.InProgress,
                 StartedAt = DateTime.Now
             };
 
@@ -92,7 +91,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 // === GB (Gönderici Birim) ===
                 Logger.Info("GB listesi indiriliyor...");
                 var gbZipPath = await _eLogoClient.GetUserListNewToFileAsync(
-                    settings.ELogoUsername, settings.ELogoPassword, UserListType.Gb);
+                    settings.ELogoUsername, settings.ELogoPassword, UserListType.GbList);
 
                 try
                 {
@@ -119,7 +118,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 // === PK (Posta Kutusu) ===
                 Logger.Info("PK listesi indiriliyor...");
                 var pkZipPath = await _eLogoClient.GetUserListNewToFileAsync(
-                    settings.ELogoUsername, settings.ELogoPassword, UserListType.Pk);
+                    settings.ELogoUsername, settings.ELogoPassword, UserListType.PkList);
 
                 try
                 {
@@ -200,7 +199,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
             var log = new SyncLog
             {
                 OperationType = SyncOperationType.CompareAndUpdate,
-                Status = SyncStatus.Running,
+                Status = SyncStatus.InProgress,
                 StartedAt = DateTime.Now
             };
 

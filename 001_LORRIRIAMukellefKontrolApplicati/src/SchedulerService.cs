@@ -134,7 +134,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
             _isSyncing = true;
             try
             {
-                await WriteLogAsync(SyncOperationType.AutoSyncStarted, SyncStatus.Success,
+                await WriteLogAsync(SyncOperationType.FullSyncStarted, SyncStatus.Completed,
                     $"Otomatik tam senkronizasyon başladı. Aralık: {IntervalHours} saat.");
 
                 Logger.Info("Otomatik senkronizasyon başlıyor...");
@@ -147,8 +147,8 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 NextRunTime = DateTime.Now.AddHours(IntervalHours);
                 await PersistScheduleAsync();
 
-                await WriteLogAsync(SyncOperationType.AutoSyncCompleted,
-                    result.Success ? SyncStatus.Success : SyncStatus.Failed,
+                await WriteLogAsync(SyncOperationType.FullSyncCompleted,
+                    result.Success ? SyncStatus.Completed : SyncStatus.Failed,
                     result.Message);
 
                 Logger.Info("Otomatik senkronizasyon tamamlandı: {Message}", result.Message);
@@ -166,7 +166,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 NextRunTime = DateTime.Now.AddHours(IntervalHours);
                 await PersistScheduleAsync();
 
-                await WriteLogAsync(SyncOperationType.AutoSyncCompleted, SyncStatus.Failed, "HATA: " + ex.Message);
+                await WriteLogAsync(SyncOperationType.FullSyncCompleted, SyncStatus.Failed, "HATA: " + ex.Message);
 
                 var errorResult = new SyncResultDto { Success = false, Message = ex.Message };
                 await SendNotificationAsync(errorResult);
@@ -188,7 +188,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 var settings = _connectionManager.Load();
                 if (settings == null || !settings.EmailNotificationEnabled)
                 {
-                    await WriteLogAsync(SyncOperationType.EmailNotification, SyncStatus.Success,
+                    await WriteLogAsync(SyncOperationType.EmailSent, SyncStatus.Completed,
                         "E-posta bildirimi devre dışı (ayarlardan aktif edilmemiş).");
                     return;
                 }
@@ -198,7 +198,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 var compareResults = _syncService.LastCompareResults;
                 await _emailService.SendSyncResultAsync(result, compareResults, settings.EmailAttachCsvReport);
 
-                await WriteLogAsync(SyncOperationType.EmailNotification, SyncStatus.Success,
+                await WriteLogAsync(SyncOperationType.EmailSent, SyncStatus.Completed,
                     "E-posta gönderildi: " + settings.SmtpToAddresses);
             }
             catch (Exception ex)
@@ -211,7 +211,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
 
         /// <summary>
         /// Logging must never break a sync or a notification, so failures to insert are only
-        /// written to NLog. CompletedAt stays null only for the Started status.
+        /// written to NLog. CompletedAt stays null only for the Pending status.
         /// </summary>
         private async Task WriteLogAsync(SyncOperationType opType, SyncStatus status, string details)
         {
@@ -222,7 +222,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                     OperationType = opType,
                     Status = status,
                     StartedAt = DateTime.Now,
-                    CompletedAt = status == SyncStatus.Started ? (DateTime?)null : DateTime.Now,
+                    CompletedAt = status == SyncStatus.Pending ? (DateTime?)null : DateTime.Now,
                     Details = details
                 });
             }

@@ -155,8 +155,8 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                     // A failed write is only a warning; startup still counts as successful.
                     await _syncLogRepo.InsertAsync(new SyncLog
                     {
-                        OperationType = Core.Enums.SyncOperationType.Manual,
-                        Status = Core.Enums.SyncStatus.Success,
+                        OperationType = Core.Enums.SyncOperationType.ServiceStarted,
+                        Status = Core.Enums.SyncStatus.Completed,
                         StartedAt = DateTime.Now,
                         CompletedAt = DateTime.Now,
                         Details = $"Servis başlatıldı. Aralık: {intervalHours} saat. Seçili firma: {selectedFirms}. İlk sync: {DateTime.Now.AddMinutes(2):dd.MM.yyyy HH:mm}"
@@ -227,7 +227,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                     Logger.Info("Yeni sürüm mevcut: {New} (mevcut: {Current}). Sessiz güncelleme başlatılıyor...",
                         updateInfo.NewVersion, updateInfo.CurrentVersion);
                     
-                    await WriteUpdateLogAsync(Core.Enums.SyncStatus.Success,
+                    await WriteUpdateLogAsync(Core.Enums.SyncStatus.Completed,
                         $"Yeni sürüm mevcut: {updateInfo.NewVersion} (mevcut: {updateInfo.CurrentVersion}). Güncelleme uygulanıyor...");
                     
                     // Receives the install root, not the executable folder. On success the updater
@@ -236,7 +236,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                     if (applied)
                     {
                         Logger.Info("Sessiz güncelleme başlatıldı. Servis yeniden başlatılacak.");
-                        await WriteUpdateLogAsync(Core.Enums.SyncStatus.Success,
+                        await WriteUpdateLogAsync(Core.Enums.SyncStatus.Completed,
                             $"Güncelleme {updateInfo.NewVersion} uygulandı. Servis yeniden başlatılıyor.");
                     }
                     else
@@ -250,7 +250,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                 {
                     var msg = $"Güncel sürüm kullanılıyor ({updateInfo.CurrentVersion}).";
                     Logger.Info(msg);
-                    await WriteUpdateLogAsync(Core.Enums.SyncStatus.Success, msg);
+                    await WriteUpdateLogAsync(Core.Enums.SyncStatus.Completed, msg);
                 }
             }
             catch (Exception ex)
@@ -261,7 +261,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
         }
 
         /// <summary>
-        /// Update events are stored under GIBListUpdate. A failed write is only logged, never
+        /// Update events are stored under UpdateCheckCompleted. A failed write is only logged, never
         /// thrown.
         /// </summary>
         private async System.Threading.Tasks.Task WriteUpdateLogAsync(Core.Enums.SyncStatus status, string details)
@@ -270,7 +270,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
             {
                 await _syncLogRepo.InsertAsync(new SyncLog
                 {
-                    OperationType = Core.Enums.SyncOperationType.GIBListUpdate,
+                    OperationType = Core.Enums.SyncOperationType.UpdateCheckCompleted,
                     Status = status,
                     StartedAt = DateTime.Now,
                     CompletedAt = DateTime.Now,
@@ -303,8 +303,8 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                 // written. Errors are swallowed so stopping still completes.
                 _syncLogRepo?.InsertAsync(new SyncLog
                 {
-                    OperationType = Core.Enums.SyncOperationType.ServiceStop,
-                    Status = Core.Enums.SyncStatus.Success,
+                    OperationType = Core.Enums.SyncOperationType.ServiceStopped,
+                    Status = Core.Enums.SyncStatus.Completed,
                     StartedAt = DateTime.Now,
                     CompletedAt = DateTime.Now,
                     Details = "Servis durduruldu."

@@ -128,7 +128,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
                     new XElement(Efat + "userName", username),
                     new XElement(Efat + "version", "1.0")
                 ),
-                new XElement(Tem + "listType", listType == UserListType.GBLIST ? "GBLIST" : "PKLIST")
+                new XElement(Tem + "listType", listType == UserListType.GbList ? "GBLIST" : "PKLIST")
             );
 
             var envelope = BuildSoapEnvelope(body);

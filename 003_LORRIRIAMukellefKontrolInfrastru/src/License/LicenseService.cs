@@ -151,7 +151,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.License
             // Yeni key ile doğrula
             _cacheStore.Clear();
             // The cache was cleared just above, so if the server cannot be reached the new key
-            // gets GracePeriodExpired instead of offline grace.
+            // gets OfflineExpired instead of offline grace.
             return await ValidateAsync();
         }
 
@@ -242,7 +242,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.License
             {
                 _currentState = new LicenseValidationResult
                 {
-                    Status = LicenseStatus.GracePeriodExpired,
+                    Status = LicenseStatus.OfflineExpired,
                     Message = "Sunucuya ulaşılamıyor ve geçerli önbellek bulunamadı."
                 };
                 return _currentState;
@@ -272,7 +272,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.License
             {
                 _currentState = new LicenseValidationResult
                 {
-                    Status = LicenseStatus.GracePeriodExpired,
+                    Status = LicenseStatus.OfflineExpired,
                     Message = "Çevrimdışı süre doldu. Lütfen internet bağlantınızı kontrol edin."
                 };
 
@@ -291,7 +291,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.License
             var status = LicenseStatus.NotFound;
             switch (response.Status?.ToUpperInvariant())
             {
-                case "ACTIVE": status = LicenseStatus.Active; break;
+                case "ACTIVE": status = LicenseStatus.Valid; break;
                 case "EXPIRED": status = LicenseStatus.Expired; break;
                 case "REVOKED": status = LicenseStatus.Revoked; break;
                 case "MACHINEMISMATCH": status = LicenseStatus.MachineMismatch; break;
@@ -312,7 +312,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.License
         {
             switch (status)
             {
-                case LicenseStatus.Active: return "Lisans geçerli.";
+                case LicenseStatus.Valid: return "Lisans geçerli.";
                 case LicenseStatus.Expired: return "Lisans süresi dolmuş.";
                 case LicenseStatus.Revoked: return "Lisans iptal edilmiş.";
                 case LicenseStatus.MachineMismatch: return "Lisans başka bir makineye kayıtlı.";

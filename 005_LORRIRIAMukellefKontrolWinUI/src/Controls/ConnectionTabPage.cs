@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using LORRIRIA.MukellefKontrol.Core.DTOs;
 using LORRIRIA.MukellefKontrol.Core.Entities;
 using LORRIRIA.MukellefKontrol.Core.Interfaces;
-using LORRIRIA.MukellefKontrol.Core.Logging;
 using LORRIRIA.MukellefKontrol.Infrastructure.ELogo;
 using LORRIRIA.MukellefKontrol.Infrastructure.Migration;
 using LORRIRIA.MukellefKontrol.Infrastructure.Security;
