@@ -84,6 +84,8 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 // GİB mükellef tablolarını truncate (eski data temizle)
                 await _gibUserRepo.TruncateAsync();
                 await _gibAliasRepo.TruncateAsync();
+                await _gibUserRepo.DropIndexesAsync();
+                await _gibAliasRepo.DropIndexesAsync();
 
                 int gbUserCount = 0, gbAliasCount = 0;
                 int pkUserCount = 0, pkAliasCount = 0;
@@ -139,6 +141,8 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 }
 
                 Logger.Info("PK tamamlandı: {Users} mükellef, {Aliases} etiket", pkUserCount, pkAliasCount);
+                await _gibUserRepo.CreateIndexesAsync();
+                await _gibAliasRepo.CreateIndexesAsync();
 
                 // Sync log güncelle
                 int totalUsers = gbUserCount + pkUserCount;
