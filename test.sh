@@ -27,4 +27,13 @@ dotnet build stubs/HttpStandIn/HttpStandIn.csproj -c Release
 
 start 8090 HttpStandIn dotnet stubs/HttpStandIn/bin/Release/net10.0/HttpStandIn.dll --port 8090 --user elogo --password elogo-pass
 
+# Posta (aiosmtpd, Maildir'e yazar) ve güncelleme (pyftpdlib: EDevletKontrol/ altında version.txt ve zip)
+export MAILDIR="$run/mail"
+mkdir -p "$MAILDIR/cur" "$MAILDIR/new" "$MAILDIR/tmp" "$run/ftp/EDevletKontrol"
+printf '1.1.0\nEDevletKontrol_1.1.0.zip\nTest sürümü\n' > "$run/ftp/EDevletKontrol/version.txt"
+echo 1.1.0 > "$run/surum.txt"
+(cd "$run" && /usr/bin/python3 -m zipfile -c ftp/EDevletKontrol/EDevletKontrol_1.1.0.zip surum.txt)
+start 2525 smtp /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$MAILDIR"
+start 2121 ftp /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -d "$run/ftp" -u update -P update-pass
+
 dotnet test LORRIRIA.MukellefKontrol.sln --no-build
