@@ -24,6 +24,10 @@ start() {
 
 dotnet build LORRIRIA.MukellefKontrol.sln
 dotnet build stubs/HttpStandIn/HttpStandIn.csproj -c Release
+dotnet build stubs/SqlServerStandIn/SqlServerStandIn.csproj -c Release
+
+mkdir -p "$run/sql"
+start 14330 SqlServerStandIn dotnet stubs/SqlServerStandIn/bin/Release/net10.0/SqlServerStandIn.dll --port 14330 --data "$run/sql" --user sa --password Stub_Pass1
 
 start 8090 HttpStandIn dotnet stubs/HttpStandIn/bin/Release/net10.0/HttpStandIn.dll --port 8090 --user elogo --password elogo-pass
 
