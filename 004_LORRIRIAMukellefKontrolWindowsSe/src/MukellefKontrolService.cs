@@ -159,7 +159,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                         Status = Core.Enums.SyncStatus.Completed,
                         StartedAt = DateTime.Now,
                         CompletedAt = DateTime.Now,
-                        Details = $"Servis başlatıldı. Aralık: {intervalHours} saat. Seçili firma: {selectedFirms}. İlk sync: {DateTime.Now.AddMinutes(2):dd.MM.yyyy HH:mm}"
+                        Details = $"Servis başlatıldı. Aralık: {intervalHours} saat. Seçili firma: {selectedFirms}. İlk sync: {_scheduler.NextRunTime:dd.MM.yyyy HH:mm}"
                     });
                 }
                 catch (Exception logEx)
