@@ -157,7 +157,7 @@ namespace LORRIRIA.MukellefKontrol.Tests
             var log = Assert.Single(await LogsAsync(store));
             Assert.Equal((false, "İndirme hatası: " + log.ErrorMessage), (failed.Success, failed.Message));
             Assert.Equal((SyncOperationType.DownloadGbList, SyncStatus.Failed), (log.OperationType, log.Status));
-            Assert.NotNull(log.CompletedAt);
+            Assert.False(string.IsNullOrEmpty(log.ErrorMessage) || log.CompletedAt == null);
             Assert.Equal(before.Select(c => c.Value.ToString()), (await CardsAsync(store, "LG_001_CLCARD")).Select(c => c.Value.ToString()));
         }
 
