@@ -372,7 +372,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
             _trayMenu.Items.Add("Çıkış", null, (_, _) =>
             {
                 _notifyIcon.Visible = false;
-                Application.Exit();
+                System.Windows.Forms.Application.Exit();
             });
         }
 
