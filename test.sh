@@ -40,4 +40,10 @@ echo 1.1.0 > "$run/surum.txt"
 start 2525 smtp /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$MAILDIR"
 start 2121 ftp /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -d "$run/ftp" -u update -P update-pass
 
+# Masaüstü sayfalarının testleri için sanal ekran (Xvfb boş bir ekran numarası seçer)
+Xvfb -displayfd 3 -screen 0 1280x900x24 3> "$run/display" > "$run/xvfb.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 1 100); do [ -s "$run/display" ] && break; sleep 0.2; done
+export DISPLAY=":$(cat "$run/display")"
+
 dotnet test LORRIRIA.MukellefKontrol.sln --no-build

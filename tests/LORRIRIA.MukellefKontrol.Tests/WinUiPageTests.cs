@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using LORRIRIA.MukellefKontrol.Infrastructure.Data;
+using LORRIRIA.MukellefKontrol.Infrastructure.Mail;
+using LORRIRIA.MukellefKontrol.Infrastructure.Security;
+using LORRIRIA.MukellefKontrol.Infrastructure.Update;
+using LORRIRIA.MukellefKontrol.WinUI.Controls;
+using LORRIRIA.MukellefKontrol.WinUI.Themes;
+using Xunit;
+
+namespace LORRIRIA.MukellefKontrol.Tests
+{
+    /// <summary>
+    /// Masaüstü sayfaları Program'ın kurduğu gibi (test.sh Xvfb'yi başlatır, DISPLAY verir).
+    /// Sayfaların async kayıtları mesaj döngüsü olmadan iş parçacığı havuzunda sürsün diye
+    /// WinForms senkronizasyon bağlamı kurulmaz.
+    /// </summary>
+    public class WinUiPageTests : IClassFixture<MigratedDatabase>
+    {
+        private readonly MigratedDatabase _db;
+
+        public WinUiPageTests(MigratedDatabase db)
+        {
+            _db = db;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+        }
+
+        public static IEnumerable<object[]> Pages() => new[]
+        {
+            new object[] { "Parametreler", (Func<DpapiConnectionStore, Control>)(s => new ParametersTabPage(s)) },
+            new object[] { "Mail", (Func<DpapiConnectionStore, Control>)(s => new MailSettingsTabPage(s, new SmtpEmailService(s))) },
+            new object[] { "Güncelleme", (Func<DpapiConnectionStore, Control>)(s => new UpdateTabPage(s, new FtpUpdateService(s))) },
+            new object[] { "İşlemler", (Func<DpapiConnectionStore, Control>)(s => new OperationsTabPage(null, new SyncLogRepository(s), s)) },
+        };
+
+        /// <summary>Her alan değiştirilir; kaydedilen, aynı ayarlardan kurulan yeni sayfada görünür.</summary>
+        [Theory]
+        [MemberData(nameof(Pages))]
+        public void SaveSettings_WhatIsStoredIsWhatANewPageLoads(string page, Func<DpapiConnectionStore, Control> create)
+        {
+            var settings = TestHosts.Settings();
+            settings.AutoUpdateCheck = false;
+            var store = TestHosts.Store(settings);
+            var first = create(store);
+            var before = State(first);
+
+            int i = 0;
+            foreach (var c in All(first))
+            {
+                if (c is ModernTextBox t) t.Text = "v" + (i++) + page.Length;
+                else if (c is CheckBox cb) cb.Checked = !cb.Checked;
+                else if (c is NumericUpDown n) n.Value = n.Value + 5;
+            }
+            // Her grubun son seçeneği: varsayılanın tersi.
+            foreach (var group in All(first).OfType<RadioButton>().GroupBy(r => r.Parent))
+                group.Last().Checked = true;
+            var changed = State(first);
+            Assert.NotEqual(before, changed);
+
+            first.GetType().GetMethod("SaveSettings").Invoke(first, null);
+            Assert.Equal(changed, State(create(store)));
+        }
+
+        [Fact]
+        public async Task ServicePage_SaveSettings_StoresTrayKeys()
+        {
+            var repo = new SettingsRepository(_db.Store);
+            var page = new ServiceTabPage(repo);
+            All(page).OfType<CheckBox>().Single(c => c.Text.StartsWith("Küçültülmüş")).Checked = true;
+            All(page).OfType<CheckBox>().Single(c => c.Text.StartsWith("Sistem tepsisinde")).Checked = false;
+            // Kutular değişince sayfa da kaydeder; o yazmalar bitince tablo eskitilir, kalanı SaveSettings yazar.
+            await Task.Delay(1000);
+            await repo.SetValueAsync("Tray.ShowInTray", "True");
+            await repo.SetValueAsync("Tray.StartMinimized", "False");
+
+            await page.SaveSettings();
+            Assert.Equal("False", await repo.GetValueAsync("Tray.ShowInTray"));
+            Assert.Equal("True", await repo.GetValueAsync("Tray.StartMinimized"));
+            Assert.True(page.StartMinimized);
+        }
+
+        private static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        private static string State(Control root) => string.Join("|", All(root).Select(c =>
+            c is ModernTextBox t ? t.Text :
+            c is CheckBox cb ? cb.Checked.ToString() :
+            c is RadioButton r ? r.Checked.ToString() :
+            c is NumericUpDown n ? n.Value.ToString() : null).Where(s => s != null));
+    }
+}
