@@ -97,14 +97,14 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             y += 260 + 12;
 
             // ── Version Card ──
-            _versionCard = new RoundedPanel { Location = new Point(0, y), Size = new Size(640, 190), ShowShadow = true };
+            _versionCard = new RoundedPanel { Location = new Point(0, y), Size = new Size(640, 170), ShowShadow = true };
             Controls.Add(_versionCard);
             _lblVersionTitle = new Label { Text = "Sürüm", Font = AppTheme.HeadingSmall, ForeColor = AppTheme.TextPrimary, Location = new Point(20, 16), AutoSize = true };
             _versionCard.Controls.Add(_lblVersionTitle);
 
             _lblVersions = new Label { Text = $"Mevcut sürüm: {_updateService.GetCurrentVersion()}", Font = AppTheme.BodyRegular, ForeColor = AppTheme.TextPrimary, Location = new Point(20, 46), AutoSize = true };
             _versionCard.Controls.Add(_lblVersions);
-            _lblNotes = new Label { Font = AppTheme.BodySmall, ForeColor = AppTheme.TextSecondary, Location = new Point(20, 72), Size = new Size(400, 60) };
+            _lblNotes = new Label { Font = AppTheme.BodySmall, ForeColor = AppTheme.TextSecondary, Location = new Point(20, 72), Size = new Size(400, 50) };
             _versionCard.Controls.Add(_lblNotes);
 
             _btnCheck = new ModernButton { Text = "Güncelleme Kontrol", Variant = ButtonVariant.Secondary, Location = new Point(440, 42), Size = new Size(170, 34) };
@@ -115,7 +115,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             _btnApply.Click += BtnApply_Click;
             _versionCard.Controls.Add(_btnApply);
 
-            _lblStatus = new Label { Font = AppTheme.BodySmall, ForeColor = AppTheme.TextSecondary, Location = new Point(20, 150), Size = new Size(600, 22) };
+            _lblStatus = new Label { Font = AppTheme.BodySmall, ForeColor = AppTheme.TextSecondary, Location = new Point(20, 128), Size = new Size(600, 22) };
             _versionCard.Controls.Add(_lblStatus);
 
             ResumeLayout(false);
