@@ -211,12 +211,6 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
 
         private void SetStatus(string message, Color? color = null)
         {
-            // ProgressChanged may be raised from a thread-pool thread after an await.
-            if (InvokeRequired)
-            {
-                BeginInvoke(new Action(() => SetStatus(message, color)));
-                return;
-            }
             _lblStatus.ForeColor = color ?? AppTheme.TextSecondary;
             _lblStatus.Text = message;
         }

@@ -20,7 +20,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Themes
             InnerTextBox = new TextBox { BorderStyle = BorderStyle.None, Dock = DockStyle.Fill, Font = AppTheme.BodyRegular };
             _placeholder = new Label { AutoSize = true, Location = new Point(10, 9), Font = AppTheme.BodyRegular, Cursor = Cursors.IBeam };
             _placeholder.Click += (_, _) => InnerTextBox.Focus();
-            InnerTextBox.TextChanged += (_, _) => { UpdatePlaceholder(); OnTextChanged(EventArgs.Empty); };
+            InnerTextBox.TextChanged += (_, _) => UpdatePlaceholder();
             Controls.Add(_placeholder);
             Controls.Add(InnerTextBox);
             ApplyColors();
@@ -78,7 +78,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Themes
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using var pen = new Pen(InnerTextBox.Focused ? AppTheme.BrandPrimary : AppTheme.InputBorder);
+            using var pen = new Pen(AppTheme.InputBorder);
             e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
         }
     }
