@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LORRIRIA.MukellefKontrol.Core.Entities;
 using LORRIRIA.MukellefKontrol.Infrastructure.Data;
 using LORRIRIA.MukellefKontrol.Infrastructure.Mail;
 using LORRIRIA.MukellefKontrol.Infrastructure.Security;
@@ -80,6 +81,23 @@ namespace LORRIRIA.MukellefKontrol.Tests
             Assert.Equal("False", await repo.GetValueAsync("Tray.ShowInTray"));
             Assert.Equal("True", await repo.GetValueAsync("Tray.StartMinimized"));
             Assert.True(page.StartMinimized);
+        }
+
+        /// <summary>Sil seçili satırı okur: tıklanan hücre bütün satırı seçer, altta boş satır yoktur.</summary>
+        [Fact]
+        public async Task ExclusionPage_AClickedCellSelectsItsRowForDelete()
+        {
+            var repo = new ExcludedTaxpayerRepository(_db.Store);
+            await repo.InsertAsync(new ExcludedTaxpayer { TaxNumber = "12345678901", Title = "SİL", CreatedAt = DateTime.Now });
+            var page = new ExclusionTabPage(repo);
+            var grid = All(page).OfType<DataGridView>().Single();
+            page.LoadData();
+            for (int i = 0; i < 50 && !grid.Rows.Cast<DataGridViewRow>().Any(r => r.Cells["TaxNumber"].Value != null); i++)
+                await Task.Delay(100);
+
+            Assert.Equal(1, grid.Rows.Count);
+            grid.CurrentCell = grid.Rows[0].Cells["Title"];
+            Assert.Equal("12345678901", grid.SelectedRows.Cast<DataGridViewRow>().Single().Cells["TaxNumber"].Value);
         }
 
         private static IEnumerable<Control> All(Control root) =>

@@ -185,6 +185,9 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             {
                 Dock = DockStyle.Fill,
                 MultiSelect = false,
+                ReadOnly = true,
+                AllowUserToAddRows = false,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             };
             Themes.AppTheme.StyleDataGridView(_dgv);
             _dgv.Columns.Add("Id", "ID");
