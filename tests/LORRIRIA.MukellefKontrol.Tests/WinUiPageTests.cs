@@ -100,6 +100,33 @@ namespace LORRIRIA.MukellefKontrol.Tests
             Assert.Equal("12345678901", grid.SelectedRows.Cast<DataGridViewRow>().Single().Cells["TaxNumber"].Value);
         }
 
+        /// <summary>Boş VKN ile Ekle: uyarı, kart başlığındaki ve ızgaradaki hiçbir denetimin altında kalmaz.</summary>
+        [Fact]
+        public void ExclusionPage_StatusMessageIsClearOfTheCardHeader()
+        {
+            var page = new ExclusionTabPage(new ExcludedTaxpayerRepository(_db.Store)) { Size = new System.Drawing.Size(800, 600) };
+            Invoke(page, "BtnAdd_Click", null, EventArgs.Empty);
+
+            var status = All(page).OfType<Label>().Single(l => l.Text == "VKN/TCKNO boş olamaz!");
+            Assert.DoesNotContain(status.Parent.Controls.Cast<Control>(), c => c != status && c.Bounds.IntersectsWith(status.Bounds));
+        }
+
+        /// <summary>Tema kartının adına tıklamak, kartın kendisine tıklamak gibi o modu seçer.</summary>
+        [Fact]
+        public void DesignPage_ClickOnAModeCardsNameSelectsTheMode()
+        {
+            var page = new DesignTabPage(new SettingsRepository(_db.Store));
+            try
+            {
+                Invoke(All(page).OfType<Label>().Single(l => l.Text == "Koyu Tema"), "OnClick", EventArgs.Empty);
+                Assert.Equal(ThemeMode.Dark, AppTheme.CurrentMode);
+            }
+            finally { AppTheme.ApplyTheme(ThemeMode.Light, AppTheme.AccentColor); }
+        }
+
+        private static void Invoke(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, args);
+
         private static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 

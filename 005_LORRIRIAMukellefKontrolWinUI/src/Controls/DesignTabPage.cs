@@ -300,10 +300,13 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             card.Paint += (s, e) => ModeCard_Paint(s, e, isDark);
             card.Click += (s, e) => SelectMode(isDark ? ThemeMode.Dark : ThemeMode.Light);
 
-            foreach (Control c in card.Controls)
+            // The name and subtitle labels are added after this method returns, so each one is
+            // wired as it arrives. The icons already pass their clicks on to the card.
+            card.ControlAdded += (s2, e2) =>
             {
-                c.Click += (s2, e2) => SelectMode(isDark ? ThemeMode.Dark : ThemeMode.Light);
-            }
+                if (e2.Control is Label)
+                    e2.Control.Click += (s3, e3) => SelectMode(isDark ? ThemeMode.Dark : ThemeMode.Light);
+            };
 
             return card;
         }

@@ -216,6 +216,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             // ── Status ──
             _lblStatus = new Label
             {
+                Location = new Point(200, 16),
                 Size = new Size(580, 22),
                 Font = Themes.AppTheme.BodySmall,
                 ForeColor = Themes.AppTheme.TextSecondary,
