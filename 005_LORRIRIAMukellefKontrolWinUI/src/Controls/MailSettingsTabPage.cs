@@ -299,8 +299,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             try
             {
                 // The test mail is sent with whatever is saved, so the current form values are
-                // saved first. A failed save is only logged, and the test then runs with the older
-                // stored settings.
+                // saved first. A failed save is shown here and no test mail is sent.
                 SaveSettingsInternal();
                 await _emailService.SendTestMailAsync();
                 AppMessageBox.ShowSuccess("Test E-Postası", "Test e-postası başarıyla gönderildi!");
@@ -331,8 +330,9 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so the user is not told when a save fails.
+                // Errors are logged and passed on, so the caller can tell the user.
                 Logger.Error(ex, "Failed to save mail settings");
+                throw;
             }
         }
 

@@ -209,7 +209,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
         /// <summary>Loads saved settings into controls.</summary>
         private void LoadSettings()
         {
-            // Any load failure is swallowed, leaving the constructor defaults (newest alias, no
+            // Any load failure is logged, leaving the constructor defaults (newest alias, no
             // title update, DEFINITION_) in place.
             try
             {
@@ -229,7 +229,10 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 _rbDefinition1.Enabled = settings.UpdateCustomerTitle;
                 _rbDefinition2.Enabled = settings.UpdateCustomerTitle;
             }
-            catch { /* best-effort */ }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "Could not load parameter settings");
+            }
         }
 
         /// <summary>Persists all parameter values.</summary>

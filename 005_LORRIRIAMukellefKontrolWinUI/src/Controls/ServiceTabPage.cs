@@ -529,7 +529,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             // process with a UAC prompt, since installing or removing a service needs
             // administrator rights. If the user declines, Process.Start throws and the caller's
             // catch reports it.
-            var process = Process.Start(new ProcessStartInfo
+            using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = installUtilPath,
                 Arguments = args,
@@ -542,7 +542,8 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 throw new InvalidOperationException("installutil.exe başlatılamadı.");
 
             // This waits at most 30000 ms (30 s) for installutil to finish.
-            process.WaitForExit(30000);
+            if (!process.WaitForExit(30000))
+                throw new System.TimeoutException("installutil.exe 30 saniyede tamamlanmadı.");
             // A non-zero exit code becomes an exception so that the click handler shows the error
             // dialog instead of the success message.
             if (process.ExitCode != 0)
@@ -630,7 +631,11 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 await _settingsRepo.SetValueAsync("Tray.ShowInTray", _chkShowInTray.Checked.ToString());
                 await _settingsRepo.SetValueAsync("Tray.StartMinimized", _chkStartMinimized.Checked.ToString());
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Tray settings save failed");
+                throw;
+            }
         }
 
         /// <summary>

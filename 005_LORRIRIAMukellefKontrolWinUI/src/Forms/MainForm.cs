@@ -390,8 +390,8 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
             try
             {
                 using var sc = new System.ServiceProcess.ServiceController(ServiceName);
-                serviceExists = true;
                 isRunning = sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                serviceExists = true;
             }
             catch { }
 
