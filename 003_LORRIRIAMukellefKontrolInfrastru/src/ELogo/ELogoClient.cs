@@ -185,7 +185,10 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
                     Path.GetTempPath(),
                     $"elogo_zip_{Guid.NewGuid():N}.zip");
 
-                ExtractBase64ToZipFile(responseTempFile, zipPath);
+                // A failed extraction leaves a partial zip behind, so it is removed before the
+                // error goes on.
+                try { ExtractBase64ToZipFile(responseTempFile, zipPath); }
+                catch { File.Delete(zipPath); throw; }
 
                 var zipSize = new FileInfo(zipPath).Length;
                 Logger.Info("ZIP dosyası oluşturuldu: {SizeMB} MB — {Path}",

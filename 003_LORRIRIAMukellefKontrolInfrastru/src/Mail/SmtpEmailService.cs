@@ -53,7 +53,8 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
                     ? "E-Devlet Kontrol — Senkronizasyon Tamamlandı"
                     : "E-Devlet Kontrol — Senkronizasyon Hatası";
 
-                var body = BuildHtmlBody(result, updates);
+                // The report note is only written when the attachment flags let a file be attached.
+                var body = BuildHtmlBody(result, attachCsv && settings.EmailAttachCsvReport ? updates : null);
 
                 using (var message = new MailMessage())
                 {
@@ -238,8 +239,8 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
                 if (!string.IsNullOrWhiteSpace(result.Message))
                     sb.AppendLine($"<p style='color:#374151;font-size:14px;line-height:1.6;'>{WebUtility.HtmlEncode(result.Message)}</p>");
 
-                // This note matches the filter used for the attachment but not the attach flags,
-                // so it can appear even when no file is attached.
+                // This note matches the filter used for the attachment; the caller passes no list
+                // when the attach flags are off.
                 if (updates != null && updates.Any(u => u.NeedsUpdate))
                     sb.AppendLine("<p style='color:#6b7280;font-size:13px;font-style:italic;'>Güncellenen carilerin detaylı raporu ekte Excel dosyası olarak sunulmuştur.</p>");
             }
