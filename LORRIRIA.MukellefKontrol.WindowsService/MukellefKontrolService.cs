@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using NLog;
+using LORRIRIA.MukellefKontrol.Core.Constants;
 using LORRIRIA.MukellefKontrol.Core.Entities;
 using LORRIRIA.MukellefKontrol.Infrastructure.Security;
 using LORRIRIA.MukellefKontrol.Infrastructure.ELogo;
@@ -48,7 +49,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
         /// </summary>
         public MukellefKontrolService()
         {
-            ServiceName = "EDevletKontrol";
+            ServiceName = AppConstants.ServiceName;
             CanStop = true;
             CanPauseAndContinue = false;
             AutoLog = true;
@@ -92,16 +93,16 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                 }
 
                 // connection.dat'daki seçili firmaları say
-                int selectedFirms = settings.FirmConfigs?.Count(f => f.IsSelected) ?? 0;
+                int selectedFirmCount = settings.FirmConfigs?.Count(f => f.IsSelected) ?? 0;
                 // Zero selected firms only warns; the scheduler still starts and the service keeps
                 // running.
-                if (selectedFirms == 0)
+                if (selectedFirmCount == 0)
                 {
                     Logger.Warn("Seçili firma yok. Sync işlemi firma olmadan çalışamaz.");
                 }
                 else
                 {
-                    Logger.Info("{Count} seçili firma bulundu.", selectedFirms);
+                    Logger.Info("{Count} seçili firma bulundu.", selectedFirmCount);
                 }
 
                 // Servisleri oluştur
@@ -159,7 +160,7 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
                         Status = Core.Enums.SyncStatus.Completed,
                         StartedAt = DateTime.Now,
                         CompletedAt = DateTime.Now,
-                        Details = $"Servis başlatıldı. Aralık: {intervalHours} saat. Seçili firma: {selectedFirms}. İlk sync: {_scheduler.NextRunTime:dd.MM.yyyy HH:mm}"
+                        Details = $"Servis başlatıldı. Aralık: {intervalHours} saat. Seçili firma: {selectedFirmCount}. İlk sync: {_scheduler.NextRunTime:dd.MM.yyyy HH:mm}"
                     });
                 }
                 catch (Exception logEx)

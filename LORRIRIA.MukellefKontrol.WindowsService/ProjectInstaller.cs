@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
+using LORRIRIA.MukellefKontrol.Core.Constants;
 
 namespace LORRIRIA.MukellefKontrol.WindowsService
 {
@@ -25,8 +26,8 @@ namespace LORRIRIA.MukellefKontrol.WindowsService
             // ServiceName has to match MukellefKontrolService.ServiceName exactly.
             _serviceInstaller = new ServiceInstaller
             {
-                ServiceName = "EDevletKontrol",
-                DisplayName = "E-Devlet Kontrol",
+                ServiceName = AppConstants.ServiceName,
+                DisplayName = AppConstants.AppDisplayName,
                 Description = "Logo ERP cari kartlarını GİB mükellef listesiyle otomatik günceller.",
                 StartType = ServiceStartMode.Automatic
             };

@@ -223,7 +223,6 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 var allCustomers = new List<CustomerMatchDto>();
                 var allUpdates = new List<CustomerMatchDto>();
                 int totalSkipped = 0;
-                int totalUpdated = 0;
 
                 foreach (var firm in selectedFirms)
                 {
@@ -285,9 +284,7 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                     // Farkları güncelle
                     if (updates.Count > 0)
                     {
-                        // The total adds what the repository reports as updated. The final message
-                        // and log use allUpdates.Count instead, so the two can differ.
-                        totalUpdated += await _clCardRepo.BatchUpdateEInvoiceFieldsAsync(
+                        await _clCardRepo.BatchUpdateEInvoiceFieldsAsync(
                             firm.FirmaNo, updates, settings.UpdateCustomerTitle, settings.TitleTargetField);
                     }
 

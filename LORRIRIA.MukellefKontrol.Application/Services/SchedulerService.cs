@@ -242,10 +242,9 @@ namespace LORRIRIA.MukellefKontrol.Application.Services
                 // A missing, empty or unparsable value gives null. The caller then treats the time
                 // as unknown and falls back to now + StartGrace.
                 if (string.IsNullOrEmpty(value)) return null;
-                DateTime parsed;
                 // The parse must use the same format and invariant culture as the writers below,
                 // or a saved time would be read as null after a restart.
-                return DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)
+                return DateTime.TryParseExact(value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed)
                     ? parsed
                     : (DateTime?)null;
             }
