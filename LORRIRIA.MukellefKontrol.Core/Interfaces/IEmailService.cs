@@ -7,9 +7,9 @@ namespace LORRIRIA.MukellefKontrol.Core.Interfaces
     public interface IEmailService
     {
         /// <summary>
-        /// attachCsv adds a CSV of the rows in updates to the mail.
+        /// attachReport adds an xlsx sheet of the rows in updates to the mail.
         /// </summary>
-        Task<bool> SendSyncResultAsync(SyncResultDto result, List<CustomerMatchDto> updates, bool attachCsv);
+        Task<bool> SendSyncResultAsync(SyncResultDto result, List<CustomerMatchDto> updates, bool attachReport);
         Task<bool> SendTestMailAsync();
     }
 }

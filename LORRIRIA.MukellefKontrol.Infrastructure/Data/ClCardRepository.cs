@@ -270,8 +270,8 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Data
                 WHERE ISNULL(c.TAXNR,'') != '' OR ISNULL(c.TCKNO,'') != ''";
 
             using var conn = _cm.CreateConnection();
-            // This query joins nine derived tables across every card, so it gets a 600 second
-            // timeout instead of the default.
+            // This query makes nine joins across every card, so it gets a 600 second timeout
+            // instead of the default.
             var result = await conn.QueryAsync<CustomerMatchDto>(sql, commandTimeout: 600);
             Logger.Info("{Table}: {Count} cari kart karşılaştırıldı (alias order: {Order}).", table, result.AsList().Count, orderDir);
             return result;

@@ -49,8 +49,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Data
         {
             const string sql = "SELECT COUNT(1) FROM LORRIRIA_MukellefExcluded WHERE TaxNumber = @TaxNumber";
             using var conn = _cm.CreateConnection();
-            // Exact TaxNumber match. Duplicates are possible in the shown code, and any count
-            // above zero counts as excluded.
+            // Exact TaxNumber match; any count above zero counts as excluded.
             return await conn.ExecuteScalarAsync<int>(sql, new { TaxNumber = taxNumber }) > 0;
         }
     }

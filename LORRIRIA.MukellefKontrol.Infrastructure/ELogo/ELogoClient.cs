@@ -290,14 +290,14 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
         /// </summary>
         public async Task<IEnumerable<GibUserCheckResultDto>> CheckGibUserAsync(string sessionId, string[] vknTcknList)
         {
-            var idListElement = new XElement(Tem + "CheckGibUser",
+            var body = new XElement(Tem + "CheckGibUser",
                 new XElement(Tem + "sessionID", sessionId),
                 new XElement(Tem + "vknTcknList",
                     vknTcknList.Select(v => new XElement(Arr + "string", v))
                 )
             );
 
-            var response = await SendSoapAsync(idListElement, "CheckGibUser");
+            var response = await SendSoapAsync(body, "CheckGibUser");
             var results = new List<GibUserCheckResultDto>();
 
             var userInfoElement = response.Descendants().FirstOrDefault(e => e.Name.LocalName == "userInfo");
@@ -306,8 +306,8 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
                 // The decoded bytes are parsed directly as UTF-8 XML. Only identifiers found as
                 // GibUserType entries are returned, all marked registered. An empty userInfo gives
                 // an empty list.
-                byte[] zipBytes = Convert.FromBase64String(userInfoElement.Value);
-                string usersXml = Encoding.UTF8.GetString(zipBytes);
+                byte[] userInfoBytes = Convert.FromBase64String(userInfoElement.Value);
+                string usersXml = Encoding.UTF8.GetString(userInfoBytes);
                 var usersDoc = XDocument.Parse(usersXml);
 
                 var gibUsers = usersDoc.Descendants().Where(e => e.Name.LocalName == "GibUserType");
@@ -325,15 +325,15 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
                         };
 
                         // Labels parsing
-                        var gbAliases = gibUser.Descendants().Where(e => e.Name.LocalName == "Alias");
-                        foreach (var alias in gbAliases)
+                        var aliases = gibUser.Descendants().Where(e => e.Name.LocalName == "Alias");
+                        foreach (var alias in aliases)
                         {
                             // An alias is classified by its grandparent's name, with "Gb" tested
                             // before "Pk"; aliases under neither are dropped.
-                            var parentName = alias.Parent?.Parent?.Name.LocalName ?? "";
-                            if (parentName.Contains("Gb"))
+                            var grandparentName = alias.Parent?.Parent?.Name.LocalName ?? "";
+                            if (grandparentName.Contains("Gb"))
                                 result.GbLabels.Add(alias.Value);
-                            else if (parentName.Contains("Pk"))
+                            else if (grandparentName.Contains("Pk"))
                                 result.PkLabels.Add(alias.Value);
                         }
 

@@ -12,7 +12,7 @@ using LORRIRIA.MukellefKontrol.Core.Entities;
 namespace LORRIRIA.MukellefKontrol.Infrastructure.ELogo
 {
     /// <summary>
-    /// GIB List API'den gelen gzip iceriginden mukellef bilgilerini cikarir.
+    /// GIB List API'den gelen ZIP iceriginden mukellef bilgilerini cikarir.
     /// Bellek tuketimini onlemek icin XmlReader ile streaming parse yapar.
     /// </summary>
     public class GibListXmlParser

@@ -32,7 +32,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
         /// Returns false instead of throwing for disabled notifications, missing settings or any
         /// send failure, so a sync run is never aborted by mail problems.
         /// </summary>
-        public async Task<bool> SendSyncResultAsync(SyncResultDto result, List<CustomerMatchDto> updates, bool attachCsv)
+        public async Task<bool> SendSyncResultAsync(SyncResultDto result, List<CustomerMatchDto> updates, bool attachReport)
         {
             var settings = _connectionManager.Load();
 
@@ -54,7 +54,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
                     : "E-Devlet Kontrol — Senkronizasyon Hatası";
 
                 // The report note is only written when the attachment flags let a file be attached.
-                var body = BuildHtmlBody(result, attachCsv && settings.EmailAttachCsvReport ? updates : null);
+                var body = BuildHtmlBody(result, attachReport && settings.EmailAttachCsvReport ? updates : null);
 
                 using (var message = new MailMessage())
                 {
@@ -85,7 +85,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
                     // All three conditions are needed: the caller must ask for it, the setting
                     // must allow it, and there must be a list; only rows with NeedsUpdate go into
                     // the sheet.
-                    if (attachCsv && settings.EmailAttachCsvReport && updates != null)
+                    if (attachReport && settings.EmailAttachCsvReport && updates != null)
                     {
                         var updatedCompanies = updates.Where(u => u.NeedsUpdate).ToList();
                         if (updatedCompanies.Count > 0)
@@ -155,8 +155,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
                 message.SubjectEncoding = Encoding.UTF8;
                 message.BodyEncoding = Encoding.UTF8;
 
-                var body = BuildTestMailBody();
-                message.Body = body;
+                message.Body = BuildTestMailBody();
 
                 foreach (var to in ParseRecipients(settings.SmtpToAddresses))
                 {
@@ -278,7 +277,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Mail
             sb.AppendLine("</td></tr>");
 
             sb.AppendLine("<tr><td style='background-color:#ffffff;border:1px solid #e5e7eb;border-top:none;padding:24px;'>");
-            sb.AppendLine($"  <p style='margin:0 0 12px 0;'>SMTP yapılandırmanız doğru çalışıyor.</p>");
+            sb.AppendLine("  <p style='margin:0 0 12px 0;'>SMTP yapılandırmanız doğru çalışıyor.</p>");
             sb.AppendLine($"  <p style='color:#6b7280;font-size:13px;margin:0 0 20px 0;'>Gönderim zamanı: {DateTime.Now:dd.MM.yyyy HH:mm:ss}</p>");
             sb.AppendLine("<table width='100%' cellpadding='0' cellspacing='0' border='0'><tr><td style='border-top:1px solid #e5e7eb;padding-top:16px;'>");
             sb.AppendLine("<p style='color:#9ca3af;font-size:11px;margin:0;'>Bu e-posta E-Devlet Kontrol uygulaması tarafından gönderilmiştir.</p>");

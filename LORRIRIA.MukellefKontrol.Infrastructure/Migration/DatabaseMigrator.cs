@@ -140,8 +140,8 @@ IF NOT EXISTS (SELECT * FROM sys.indexes WHERE name = 'IX_LORRIRIA_MukellefList_
                 {
                     cmd.CommandText = MigrationSql;
                     cmd.CommandTimeout = 60;
-                    if (cmd is SqlCommand sql)
-                        await sql.ExecuteNonQueryAsync();
+                    if (cmd is SqlCommand sqlCommand)
+                        await sqlCommand.ExecuteNonQueryAsync();
                     else
                         cmd.ExecuteNonQuery();
                 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.IO.Compression;
+using LORRIRIA.MukellefKontrol.Core.Constants;
 using LORRIRIA.MukellefKontrol.Core.DTOs;
 using LORRIRIA.MukellefKontrol.Core.Interfaces;
 using NLog;
@@ -14,7 +15,7 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Update
     public class FtpUpdateService
     {
         private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
-        private const string ServiceName = "EDevletKontrol";
+        private const string ServiceName = AppConstants.ServiceName;
         private const string WinUIExeName = "LORRIRIA.MukellefKontrol.WinUI.exe";
 
         private readonly IConnectionManager _connectionManager;
@@ -67,17 +68,17 @@ namespace LORRIRIA.MukellefKontrol.Infrastructure.Update
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream))
                 {
-                    var content = (await reader.ReadToEndAsync()).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                    var lines = (await reader.ReadToEndAsync()).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
-                    if (content.Length < 2)
+                    if (lines.Length < 2)
                     {
                         ReportProgress("FTP'deki version.txt geçersiz format.");
                         return null;
                     }
 
-                    var remoteVersion = new Version(content[0].Trim());
-                    var fileName = content[1].Trim();
-                    var releaseNotes = content.Length > 2 ? string.Join("\n", content.Skip(2)) : "";
+                    var remoteVersion = new Version(lines[0].Trim());
+                    var fileName = lines[1].Trim();
+                    var releaseNotes = lines.Length > 2 ? string.Join("\n", lines.Skip(2)) : "";
 
                     var currentVersion = GetCurrentVersion();
                     var updateInfo = new UpdateInfo
