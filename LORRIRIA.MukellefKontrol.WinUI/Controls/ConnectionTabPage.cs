@@ -365,7 +365,6 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             else if (col.Name == "CheckNew")
             {
                 var firmaNo = _firmGrid.Rows[ev.RowIndex].Cells["FirmaNo"].Value?.ToString();
-                var firmaAdi = _firmGrid.Rows[ev.RowIndex].Cells["FirmaAdi"].Value?.ToString();
                 if (string.IsNullOrEmpty(firmaNo)) return;
 
                 // The grid stays disabled while the check runs, so a second click cannot start

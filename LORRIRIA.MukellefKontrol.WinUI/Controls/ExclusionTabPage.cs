@@ -80,7 +80,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             };
             Controls.Add(_inputCard);
 
-            var lbl1 = new Label
+            var lblTaxNumberCaption = new Label
             {
                 Text = "VKN/TCKNO:",
                 Font = Themes.AppTheme.BodyRegular,
@@ -88,7 +88,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 Location = new Point(20, 20),
                 AutoSize = true,
             };
-            _inputCard.Controls.Add(lbl1);
+            _inputCard.Controls.Add(lblTaxNumberCaption);
 
             _txtTaxNumber = new Themes.ModernTextBox
             {
@@ -99,7 +99,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             };
             _inputCard.Controls.Add(_txtTaxNumber);
 
-            var lbl2 = new Label
+            var lblTitleCaption = new Label
             {
                 Text = "Açıklama:",
                 Font = Themes.AppTheme.BodyRegular,
@@ -107,7 +107,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 Location = new Point(262, 20),
                 AutoSize = true,
             };
-            _inputCard.Controls.Add(lbl2);
+            _inputCard.Controls.Add(lblTitleCaption);
 
             _txtTitle = new Themes.ModernTextBox
             {

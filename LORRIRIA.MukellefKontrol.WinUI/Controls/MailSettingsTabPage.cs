@@ -84,25 +84,25 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
 
             y += 64;
 
-            // ── Card 1: SMTP Settings ──
-            var card1 = new Themes.RoundedPanel
+            // ── SMTP Settings Card ──
+            var smtpCard = new Themes.RoundedPanel
             {
                 Location = new Point(0, y),
                 Size = new Size(ClientSize.Width, 340),
                 ShowShadow = true,
             };
-            Controls.Add(card1);
-            AddSectionTitle(card1, "SMTP Sunucu Ayarları");
+            Controls.Add(smtpCard);
+            AddSectionTitle(smtpCard, "SMTP Sunucu Ayarları");
 
             int rowY = 44;
 
-            MakeLabel("SMTP Sunucu:", LabelX, rowY + 8, card1);
-            _txtSmtpHost = MakeInput(InputX, rowY, InputW, card1, false);
+            MakeLabel("SMTP Sunucu:", LabelX, rowY + 8, smtpCard);
+            _txtSmtpHost = MakeInput(InputX, rowY, InputW, smtpCard, false);
             _txtSmtpHost.PlaceholderText = "Örn: mail.sirketiniz.com.tr";
             rowY += RowH;
 
-            MakeLabel("SMTP Port:", LabelX, rowY + 8, card1);
-            _txtSmtpPort = MakeInput(InputX, rowY, 80, card1, false);
+            MakeLabel("SMTP Port:", LabelX, rowY + 8, smtpCard);
+            _txtSmtpPort = MakeInput(InputX, rowY, 80, smtpCard, false);
             _txtSmtpPort.PlaceholderText = "587";
 
             _chkUseSsl = new CheckBox
@@ -114,24 +114,24 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 AutoSize = true,
                 Checked = true,
             };
-            card1.Controls.Add(_chkUseSsl);
+            smtpCard.Controls.Add(_chkUseSsl);
             rowY += RowH;
 
-            MakeLabel("Kullanıcı Adı:", LabelX, rowY + 8, card1);
-            _txtSmtpUsername = MakeInput(InputX, rowY, InputW, card1, false);
+            MakeLabel("Kullanıcı Adı:", LabelX, rowY + 8, smtpCard);
+            _txtSmtpUsername = MakeInput(InputX, rowY, InputW, smtpCard, false);
             rowY += RowH;
 
-            MakeLabel("Şifre:", LabelX, rowY + 8, card1);
-            _txtSmtpPassword = MakeInput(InputX, rowY, InputW, card1, true);
+            MakeLabel("Şifre:", LabelX, rowY + 8, smtpCard);
+            _txtSmtpPassword = MakeInput(InputX, rowY, InputW, smtpCard, true);
             rowY += RowH;
 
-            MakeLabel("Gönderici Email:", LabelX, rowY + 8, card1);
-            _txtFromAddress = MakeInput(InputX, rowY, InputW, card1, false);
+            MakeLabel("Gönderici Email:", LabelX, rowY + 8, smtpCard);
+            _txtFromAddress = MakeInput(InputX, rowY, InputW, smtpCard, false);
             _txtFromAddress.PlaceholderText = "Örn: bildirim@sirketiniz.com.tr";
             rowY += RowH;
 
-            MakeLabel("Gönderici Adı:", LabelX, rowY + 8, card1);
-            _txtFromName = MakeInput(InputX, rowY, InputW, card1, false);
+            MakeLabel("Gönderici Adı:", LabelX, rowY + 8, smtpCard);
+            _txtFromName = MakeInput(InputX, rowY, InputW, smtpCard, false);
             _txtFromName.PlaceholderText = "Örn: E-Devlet Kontrol";
 
             _btnTestMail = new Themes.ModernButton
@@ -142,24 +142,24 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 Size = new Size(InputX, 34),
             };
             _btnTestMail.Click += BtnTestMail_Click;
-            card1.Controls.Add(_btnTestMail);
+            smtpCard.Controls.Add(_btnTestMail);
 
             y += 356;
 
-            // ── Card 2: Notification Settings ──
-            var card2 = new Themes.RoundedPanel
+            // ── Notification Settings Card ──
+            var notificationCard = new Themes.RoundedPanel
             {
                 Location = new Point(0, y),
                 Size = new Size(ClientSize.Width, 130),
                 ShowShadow = true,
             };
-            Controls.Add(card2);
-            AddSectionTitle(card2, "Bildirim Ayarları");
+            Controls.Add(notificationCard);
+            AddSectionTitle(notificationCard, "Bildirim Ayarları");
 
             rowY = 44;
 
-            MakeLabel("Alıcı Adresleri:", LabelX, rowY + 8, card2);
-            _txtToAddresses = MakeInput(InputX, rowY, 420, card2, false);
+            MakeLabel("Alıcı Adresleri:", LabelX, rowY + 8, notificationCard);
+            _txtToAddresses = MakeInput(InputX, rowY, 420, notificationCard, false);
             _txtToAddresses.PlaceholderText = "Virgülle ayırın: ali@firma.com, veli@firma.com";
             rowY += RowH;
 
@@ -171,7 +171,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
                 Location = new Point(LabelX, rowY + 4),
                 AutoSize = true,
             };
-            card2.Controls.Add(_chkEnabled);
+            notificationCard.Controls.Add(_chkEnabled);
 
             y += 146;
 
@@ -239,13 +239,13 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
             return lbl;
         }
 
-        private Themes.ModernTextBox MakeInput(int x, int y, int w, Control parent, bool pwd = false)
+        private Themes.ModernTextBox MakeInput(int x, int y, int w, Control parent, bool isPassword = false)
         {
             var tb = new Themes.ModernTextBox
             {
                 Location = new Point(x, y),
                 Size = new Size(w, 36),
-                IsPassword = pwd,
+                IsPassword = isPassword,
             };
             parent.Controls.Add(tb);
             return tb;

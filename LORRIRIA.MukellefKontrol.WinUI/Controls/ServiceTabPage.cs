@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LORRIRIA.MukellefKontrol.Core.Constants;
 using LORRIRIA.MukellefKontrol.Core.Interfaces;
 using LORRIRIA.MukellefKontrol.WinUI.Themes;
 using NLog;
@@ -14,7 +15,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Controls
 {
     public class ServiceTabPage : UserControl
     {
-        private const string ServiceName = "EDevletKontrol";
+        private const string ServiceName = AppConstants.ServiceName;
         private readonly ISettingsRepository _settingsRepo;
         private readonly Core.Interfaces.ILicenseService _licenseService;
         private readonly Action _themeHandler;

@@ -6,6 +6,7 @@ using LORRIRIA.MukellefKontrol.Infrastructure.Migration;
 using LORRIRIA.MukellefKontrol.Infrastructure.Security;
 using LORRIRIA.MukellefKontrol.WinUI.Controls;
 using LORRIRIA.MukellefKontrol.WinUI.Themes;
+using LORRIRIA.MukellefKontrol.Core.Constants;
 using LORRIRIA.MukellefKontrol.Core.Interfaces;
 using LORRIRIA.MukellefKontrol.Core.DTOs;
 using System.Threading.Tasks;
@@ -53,7 +54,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
 
 
 
-        private const string ServiceName = "EDevletKontrol";
+        private const string ServiceName = AppConstants.ServiceName;
         private readonly DpapiConnectionStore _connectionStore;
         private readonly DatabaseMigrator _migrator;
         private readonly IClCardRepository _clCardRepo;
@@ -101,7 +102,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
         {
             SuspendLayout();
 
-            var iconTarih = AppTheme.CreateAppIcon(64);
+            var appIcon = AppTheme.CreateAppIcon(64);
 
             Text = "E-Devlet Kontrol";
             Size = new Size(970, 640);
@@ -110,7 +111,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
             Font = AppTheme.BodyRegular;
             BackColor = AppTheme.ContentBackground;
             FormBorderStyle = FormBorderStyle.Sizable;
-            Icon = iconTarih;
+            Icon = appIcon;
             DoubleBuffered = true;
 
             #region Tray & Notification
@@ -118,7 +119,7 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
 
             _notifyIcon = new NotifyIcon
             {
-                Icon = iconTarih,
+                Icon = appIcon,
                 Text = "E-Devlet Kontrol",
                 ContextMenuStrip = _trayMenu,
                 Visible = _serviceControl.ShowInTray,
@@ -292,8 +293,6 @@ namespace LORRIRIA.MukellefKontrol.WinUI.Forms
         {
             // The guard allows calls before the controls have been created.
             if (_btnGlobalSave == null || _saveBarPanel == null) return;
-            int barW = _saveBarPanel.ClientSize.Width;
-            int pad = _saveBarPanel.Padding.Horizontal;
             _btnGlobalSave.Location = new Point(
                 _saveBarPanel.ClientSize.Width - _saveBarPanel.Padding.Right - _btnGlobalSave.Width,
                 (_saveBarPanel.Height - _btnGlobalSave.Height) / 2);
